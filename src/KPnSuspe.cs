@@ -64,18 +64,11 @@ namespace KPnSuspeBD
                     return result;
                 }
             }
-            catch (TimeoutException)
+            catch (TimeoutException except)
             {
+                // The server may already have applied the delta, so it is not sent again.
                 InicializaServer();
-                result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (result == null)
-                {
-                    return DBNull.Value;
-                }
-                else
-                {
-                    return result;
-                }
+                throw new COMException(except.GetType().FullName + Message);
             }
             catch (System.Exception except)
 			{
@@ -507,13 +500,11 @@ namespace KPnSuspeBD
                 pDataOUT = p_pDataOUT;
                 return result;
             }
-            catch (TimeoutException)
+            catch (TimeoutException except)
             {
+                // The server may already have run the statement, so it is not sent again.
                 InicializaServer();
-                object[] p_pDataIN = (object[])pDataIN;
-                int result = com.EjecutarSQL(p_pDataIN, out p_pDataOUT, out pStError);
-                pDataOUT = p_pDataOUT;
-                return result;
+                throw new COMException(except.GetType().FullName + Message);
             }
             catch (System.Exception except)
             {
@@ -546,6 +537,10 @@ namespace KPnSuspeBD
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+            {
+                ((IClientChannel)com).Abort();
+            }
             // Only the channel is kept; the wrapper object itself is not stored.
             com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKPnSuspeWCF>(valueA, valueB).Channel;
         }

@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
+using System.Threading;
 using AppServer;
 using KPnSuspeBD;
 using Xunit;
@@ -49,6 +51,21 @@ public class KPnSuspeTests : IDisposable
         string error;
         Assert.Equal(0, server.EjecutarSQL(new object[] { sql }, out dataOut, out error));
         return (object[])dataOut;
+    }
+
+    // The stand-in holds its database for two seconds while the call waits one: the call times
+    // out after the server has taken it, and must not be sent again.
+    private void TimesOutOnce(Action call)
+    {
+        object com = typeof(KPnSuspe).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server);
+        ((IContextChannel)com).OperationTimeout = TimeSpan.FromSeconds(1);
+        object db = typeof(KPnSuspeService).GetField("db", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        ManualResetEvent held = new ManualResetEvent(false);
+        Thread holder = new Thread(() => { lock (db) { held.Set(); Thread.Sleep(2000); } });
+        holder.Start();
+        held.WaitOne();
+        Assert.Contains("El tiempo de inactividad ha sido superado", Assert.Throws<COMException>(call).Message);
+        holder.Join();
     }
 
     [Fact]
@@ -101,6 +118,9 @@ public class KPnSuspeTests : IDisposable
         object errors = server.AS_ApplyUpdates("EMPLEADOS", new object[] { new object[] { 10, "Otra" } }, 0, out errorCount, ref ownerData);
         Assert.Equal(1, errorCount);
         Assert.Single((object[])errors);
+
+        TimesOutOnce(() => server.AS_ApplyUpdates("EMPLEADOS", new object[] { new object[] { 12, "Sara Leon" } }, 0, out errorCount, ref ownerData));
+        Assert.Equal(new object[] { "Sara Leon" }, Sql("SELECT NOM_EMPL FROM EMPLEADOS WHERE COD_EMPL = 12").Single());
     }
 
     [Fact]
@@ -147,6 +167,9 @@ public class KPnSuspeTests : IDisposable
         string error;
         Assert.Equal(1, server.EjecutarSQL(new object[] { "SELECT * FROM NOEXISTE" }, out dataOut, out error));
         Assert.Contains("NOEXISTE", error);
+
+        TimesOutOnce(() => Sql("INSERT INTO SALIDAS (COD_PROG) VALUES ('UNA_VEZ')"));
+        Assert.Single(Sql("SELECT * FROM SALIDAS WHERE COD_PROG = 'UNA_VEZ'"));
     }
 
     [Fact]
@@ -164,12 +187,16 @@ public class KPnSuspeTests : IDisposable
         RestartHost();
         Assert.Equal(new object[] { 1L, "Ana Perez" }, Records("EMPLEADOS", 1, "", out recsOut).Single());
 
+        // Mono reports these two drops as timeouts: the call is not sent again, but the next one
+        // runs on the rebuilt session.
         RestartHost();
         int errorCount;
         object delta = new object[] { new object[] { 20, "Rita Mora" } };
+        Assert.Throws<COMException>(() => server.AS_ApplyUpdates("EMPLEADOS", delta, 0, out errorCount, ref ownerData));
         Assert.Equal(DBNull.Value, server.AS_ApplyUpdates("EMPLEADOS", delta, 0, out errorCount, ref ownerData));
 
         RestartHost();
+        Assert.Throws<COMException>(() => Sql("SELECT NOM_EMPL FROM EMPLEADOS WHERE COD_EMPL = 20"));
         Assert.Equal(new object[] { "Rita Mora" }, Sql("SELECT NOM_EMPL FROM EMPLEADOS WHERE COD_EMPL = 20").Single());
 
         RestartHost();
