@@ -14,7 +14,7 @@ namespace KPnSuspeBD
         /// <summary>
         /// Sets up the service channel; every other member depends on it.
         /// </summary>
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string hostAndPort, string serviceName);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);		
 		DateTime BuscarFechaServidor();

@@ -15,8 +15,8 @@ namespace KPnSuspeBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_hostAndPort;
+        private string g_serviceName;
 
         /// <summary>
         /// When we are trying to call the method. The Appserver is disconected.
@@ -519,7 +519,7 @@ namespace KPnSuspeBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_hostAndPort, g_serviceName);
             // ProgramLogin catches communication and timeout failures and returns 0, so a failed
             // login over a dead connection is not thrown here; the retried call then fails on its
             // own.
@@ -533,16 +533,16 @@ namespace KPnSuspeBD
         /// Must be called before any other member, because com stays null until then. The arguments
         /// are stored so the same endpoint can be rebuilt on reconnect.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string hostAndPort, string serviceName)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_hostAndPort = hostAndPort;
+            g_serviceName = serviceName;
             if (com != null)
             {
                 ((IClientChannel)com).Abort();
             }
             // Only the channel is kept; the wrapper object itself is not stored.
-            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKPnSuspeWCF>(valueA, valueB).Channel;
+            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKPnSuspeWCF>(hostAndPort, serviceName).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)

@@ -8,17 +8,16 @@ using System.ServiceModel.Description;
 namespace KactusDiscovery
 {
     /// <summary>
-    /// Opens the service T over a session at net.tcp://{valueA}/{valueB}, where valueA is the
-    /// server's host and port and valueB the service's name.
+    /// Opens the service T over a session at net.tcp://{hostAndPort}/{serviceName}.
     /// </summary>
     public class ServiceWrapper<T>
     {
         public T Channel { get; private set; }
 
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string hostAndPort, string serviceName)
         {
             ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
-                new EndpointAddress(string.Format("net.tcp://{0}/{1}", valueA, valueB)));
+                new EndpointAddress(string.Format("net.tcp://{0}/{1}", hostAndPort, serviceName)));
             KnownTypesOperationBehavior.Apply(factory.Endpoint);
             Channel = factory.CreateChannel();
         }
