@@ -97,7 +97,7 @@ namespace KPnSuspeBD
 
             // An array from the caller is sent as is; any other value, including the empty string
             // set above, is sent as the only element of a new array.
-            if ((Params is object[]) && !(Params is DBNull)) 
+            if (Params is object[])
             {
                 p_params = (object[])Params;
             }
@@ -430,8 +430,7 @@ namespace KPnSuspeBD
             try
             {
                 object[] p_pDataIN = (object[])pDataIN;
-                int result = com.GenerarRMT(p_pDataIN);
-                return result;
+                return com.GenerarRMT(p_pDataIN);
             }
             catch (FaultException except)
             {
